@@ -72,7 +72,7 @@ internal static class Program
                 window.Show(); window.UpdateLayout(); window.Close();
                 // The self-test fails if patch.json lacks target_sha256.
                 _ = JsonDocument.Parse(Resource("patch.json")).RootElement.GetProperty("target_sha256");
-                File.WriteAllText(args[1], JsonSerializer.Serialize(new { ok = true, version = Version, release = Account, state = "ok", launcher = "dotnet" }));
+                File.WriteAllText(args[1], JsonSerializer.Serialize(new { ok = true, version = Version, release = Account, assets = "ok", launcher = "dotnet" }));
                 return 0;
             }
             if (args.Length > 0 && args[0] == "--render")

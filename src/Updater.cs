@@ -201,3 +201,5 @@ internal static class Updater {
         File.WriteAllText(Path.Combine(Program.State, "last-update.txt"), result);
     }
 }
+
+internal sealed record ReleaseManifest(string Version, string File, string Sha256, int Size);
