@@ -28,7 +28,7 @@ internal static class Verification {
         response.EnsureSuccessStatusCode();
         var root = JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
         Check(root.TryGetProperty("reputation", out _), "remote profile response");
-        File.WriteAllText(report, JsonSerializer.Serialize(new { launcher = "0.2.1", pilot, login = "ok", bridge = "ok", profile = "ok" }));
+        File.WriteAllText(report, JsonSerializer.Serialize(new { launcher = Program.Version, pilot, login = "ok", bridge = "ok", profile = "ok" }));
     }
     private static void Check(bool condition, string name) {
         if (!condition) throw new InvalidDataException("Verification failed: " + name);
