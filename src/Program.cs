@@ -78,11 +78,11 @@ internal static class Program
             if (args.Length > 0 && args[0] == "--render")
             {
                 var window = new MainWindow(false); window.Show(); window.UpdateLayout();
-                var visual = (Visual)window.Content; var element = (FrameworkElement)window.Content;
+                var element = (FrameworkElement)window.Content;
                 // The (int) casts drop any fractional part of the layout size, and the image is
                 // rendered at 96 DPI.
-                var bitmap = new RenderTargetBitmap((int)element.ActualWidth, (int)element.ActualHeight, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
-                bitmap.Render(visual); var encoder = new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(bitmap));
+                var bitmap = new RenderTargetBitmap((int)element.ActualWidth, (int)element.ActualHeight, 96, 96, PixelFormats.Pbgra32);
+                bitmap.Render(element); var encoder = new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(bitmap));
                 using (var stream = File.Create(args[1])) encoder.Save(stream);
                 window.Close();
                 return 0;
@@ -102,10 +102,9 @@ internal static class Program
                 check.Close(); return 0;
             }
             if (args.Length > 0) throw new ArgumentException("Unknown launcher option.");
-            bool created;
             // Local\ scopes the mutex to the current session. The using keeps it held until Run
             // returns.
-            using var mutex = new Mutex(true, @"Local\ValkyrieRevival.Launcher", out created);
+            using var mutex = new Mutex(true, @"Local\ValkyrieRevival.Launcher", out bool created);
             if (!created) { MessageBox.Show("The launcher is already open.", "Valkyrie Revival"); return 0; }
             return new System.Windows.Application().Run(new MainWindow());
         }
