@@ -98,11 +98,10 @@ internal static class Updater {
         throw new IOException("Too many update redirects.");
     }
     public static async Task<bool> Check() {
-        Encoding u = Encoding.UTF8;
         // version.txt is unsigned and only decides whether to offer an update; Stage re-checks
         // against the signed manifest. A BOM, line endings and spaces are stripped.
         byte[] raw = await Fetch(Base + "/version.txt", 128);
-        return ParseVersion(u.GetString(raw).Trim('\uFEFF', '\r', '\n', ' ')) > ParseVersion(Program.Version);
+        return ParseVersion(Encoding.UTF8.GetString(raw).Trim('\uFEFF', '\r', '\n', ' ')) > ParseVersion(Program.Version);
     }
     public static async Task<string> Stage() {
         byte[] data = await Fetch(Base + "/release.json", 8192), signature = await Fetch(Base + "/release.sig", 256);
