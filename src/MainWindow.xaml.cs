@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Interop;
+using System.Windows.Media;
 using Microsoft.Win32;
 
 namespace ValkyrieRevival;
@@ -93,10 +94,10 @@ public partial class MainWindow : Window
     void Choose(string selected)
     {
         mode = selected;
-        Desktop.Background = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString(mode == "desktop" ? "#58181D" : "#1B1D1E")!;
-        VR.Background = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString(mode == "steamvr" ? "#58181D" : "#1B1D1E")!;
-        Desktop.BorderBrush = mode == "desktop" ? System.Windows.Media.Brushes.IndianRed : System.Windows.Media.Brushes.DimGray;
-        VR.BorderBrush = mode == "steamvr" ? System.Windows.Media.Brushes.IndianRed : System.Windows.Media.Brushes.DimGray;
+        Desktop.Background = (Brush)new BrushConverter().ConvertFromString(mode == "desktop" ? "#58181D" : "#1B1D1E")!;
+        VR.Background = (Brush)new BrushConverter().ConvertFromString(mode == "steamvr" ? "#58181D" : "#1B1D1E")!;
+        Desktop.BorderBrush = mode == "desktop" ? Brushes.IndianRed : Brushes.DimGray;
+        VR.BorderBrush = mode == "steamvr" ? Brushes.IndianRed : Brushes.DimGray;
     }
     void SelectDesktop(object sender, RoutedEventArgs e) { Choose("desktop"); Status.Text = "Press Play to sign in and launch. Keep Steam running."; }
     void SelectVR(object sender, RoutedEventArgs e) { Choose("steamvr"); Status.Text = "Connect your headset and start SteamVR before Play."; }
